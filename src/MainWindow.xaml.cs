@@ -26,6 +26,7 @@ namespace SeldeRio
             // The HWND exists only once OnSourceInitialized runs, so the style is changed here and
             // not in the constructor.
             var handle = new WindowInteropHelper(this).Handle;
+            HwndSource.FromHwnd(handle).AddHook(WndProc);
             var value = GetWindowLong(handle, GWL_STYLE);
              // Clearing WS_SYSMENU removes the caption's system menu and close button, so the user
              // can't close the window while the conversion thread runs.
@@ -355,8 +356,7 @@ namespace SeldeRio
         private const int WM_SYSCOMMAND = 0x112;
         private const int SC_CLOSE = 0xF060;
         /// <summary>
-        /// Swallows SC_CLOSE, but it takes effect only when registered as a hook on the window
-        /// source.
+        /// Swallows SC_CLOSE (Alt+F4); registered as a hook on the window source in OnSourceInitialized.
         /// </summary>
         private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
