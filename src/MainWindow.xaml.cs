@@ -310,7 +310,8 @@ namespace SeldeRio
                 Directory.CreateDirectory(pname);
             }
 
-            wavFileName = pname + @"\" + TEMP_WAV_NAME;
+            // The process ID keeps the temp WAVs of instances that convert at the same time apart.
+            wavFileName = pname + @"\" + System.Diagnostics.Process.GetCurrentProcess().Id + "_" + TEMP_WAV_NAME;
             return true;
         }
 
