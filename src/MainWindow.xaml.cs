@@ -321,17 +321,19 @@ namespace SeldeRio
         private bool checkHardDisk()
         {
             // Both the output drive and the temp WAV drive must each have twice the input size
-            // free. A drive that is not ready skips its check and does not fail it.
-            string rootPath = Path.GetPathRoot(movFileName);
+            // free. A drive that is not ready skips its check and does not fail it, and so does a
+            // network share (\\server\share), which DriveInfo can't take. A relative output name
+            // is taken from the current folder, as the conversion takes it.
+            string rootPath = Path.GetPathRoot(Path.GetFullPath(movFileName));
             string rootMasterPath = Path.GetPathRoot(wavFileName);
 
-            DriveInfo drive = new DriveInfo(rootPath);
-            DriveInfo masterDrive = new DriveInfo(rootMasterPath);
+            DriveInfo drive = rootPath.StartsWith(@"\\") ? null : new DriveInfo(rootPath);
+            DriveInfo masterDrive = rootMasterPath.StartsWith(@"\\") ? null : new DriveInfo(rootMasterPath);
 
             FileInfo file = new FileInfo(mp4FileName);
             long size = file.Length;
 
-            if (drive.IsReady == true)
+            if (drive != null && drive.IsReady == true)
             {
                 AvailableFreeSpace = drive.AvailableFreeSpace;
                 if (AvailableFreeSpace < (size * 2))
@@ -340,7 +342,7 @@ namespace SeldeRio
                     return false;
                 }
             }
-            if (masterDrive.IsReady == true)
+            if (masterDrive != null && masterDrive.IsReady == true)
             {
                 AvailableFreeSpace = masterDrive.AvailableFreeSpace;
                 if (AvailableFreeSpace < (size * 2))
