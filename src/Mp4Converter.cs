@@ -68,7 +68,7 @@ namespace SeldeRio
         /// <summary>
         /// ファイルを変換
         /// </summary>
-        public int ffmpegMuxerss(String mp4Name, String wavName, string movName)
+        public int FfmpegMuxer(String mp4Name, String wavName, string movName)
         {
             return ffmpegMuxer(mp4Name, wavName, movName);
         }

@@ -86,7 +86,7 @@ namespace SeldeRio.Tests
             Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "sine=duration=2", wav);
             string mov = Path.Combine(dir, "muxed.mov");
 
-            Assert.Equal(0, new Mp4Converter().ffmpegMuxerss(mp4, wav, mov));
+            Assert.Equal(0, new Mp4Converter().FfmpegMuxer(mp4, wav, mov));
 
             Assert.Equal("video audio", Streams(mov));
         }
