@@ -110,7 +110,7 @@ namespace SeldeRio
                      {
                     
                         // Proc polls this flag, so it is cleared before the polling task starts.
-                        enfFlag = false;
+                        endFlag = false;
                         Task task = new Task(Proc);
                         task.Start();
 
@@ -139,7 +139,7 @@ namespace SeldeRio
 
                         // Setting the flag ends the Proc loop; there is no join, so one more
                         // progress update can still arrive after this.
-                        enfFlag = true;
+                        endFlag = true;
                         
                         this.Dispatcher.Invoke(() =>
                         {
@@ -162,7 +162,7 @@ namespace SeldeRio
             Action<string> display = progressUpdate;
             int sDuration = 0;
             int progressCnt = 0;
-            while (enfFlag == false)
+            while (endFlag == false)
             {
                 sDuration = (mMp4Converter.GetMP4Duration()*2);
                 // The duration reads 0 until the library knows it; the guard avoids dividing by
@@ -382,7 +382,7 @@ namespace SeldeRio
         /// <summary>
         /// 終了確認
         /// </summary>
-        private bool enfFlag = false;
+        private bool endFlag = false;
 
     }
 }
