@@ -234,16 +234,16 @@ namespace SeldeRio
                 int length = args[1].Length;
                 // The directory part is kept with its trailing separator, so it can be joined
                 // straight to the new name.
-                string fFileName = args[1].Substring(0, length - fname.Length);
+                string folderName = args[1].Substring(0, length - fname.Length);
 
                 //ファイル名作成
                 string outName = Path.ChangeExtension(fname, "mov");
                 // An existing output is never overwritten without asking; cancelling the dialog
                 // aborts the run.
-                if (File.Exists(fFileName + outName) == true)
+                if (File.Exists(folderName + outName) == true)
                 {
                     SaveFileDialog dlg = new SaveFileDialog();
-                    dlg.InitialDirectory = fFileName;
+                    dlg.InitialDirectory = folderName;
                     dlg.Filter = "出力動画ファイル(.mov)|*.mov";
                     Nullable<bool> result = dlg.ShowDialog();
                     if (result == true)
@@ -266,7 +266,7 @@ namespace SeldeRio
                 }
                 else
                 {
-                    movFileName = fFileName + outName;
+                    movFileName = folderName + outName;
                 }
             }
             else if (args.Length == 3)
@@ -325,10 +325,10 @@ namespace SeldeRio
             // network share (\\server\share), which DriveInfo can't take. A relative output name
             // is taken from the current folder, as the conversion takes it.
             string rootPath = Path.GetPathRoot(Path.GetFullPath(movFileName));
-            string rootMasterPath = Path.GetPathRoot(wavFileName);
+            string rootWavPath = Path.GetPathRoot(wavFileName);
 
             DriveInfo drive = rootPath.StartsWith(@"\\") ? null : new DriveInfo(rootPath);
-            DriveInfo masterDrive = rootMasterPath.StartsWith(@"\\") ? null : new DriveInfo(rootMasterPath);
+            DriveInfo wavDrive = rootWavPath.StartsWith(@"\\") ? null : new DriveInfo(rootWavPath);
 
             FileInfo file = new FileInfo(mp4FileName);
             long size = file.Length;
@@ -342,9 +342,9 @@ namespace SeldeRio
                     return false;
                 }
             }
-            if (masterDrive != null && masterDrive.IsReady == true)
+            if (wavDrive != null && wavDrive.IsReady == true)
             {
-                AvailableFreeSpace = masterDrive.AvailableFreeSpace;
+                AvailableFreeSpace = wavDrive.AvailableFreeSpace;
                 if (AvailableFreeSpace < (size * 2))
                 {
                     MessageBox.Show(SeldeRio.Properties.Resources.InsufficientCapacity, null, MessageBoxButton.OK, MessageBoxImage.Hand);
