@@ -173,11 +173,11 @@ namespace SeldeRio
                     // truncation can keep the first phase from reaching exactly 50.
                     if (progressCnt < 49)
                     {
-                        progressCnt = (int)((float)mMp4Converter.GetMP4PlayPosition() / (float)sDuration * 100);
+                        progressCnt = (int)((float)mMp4Converter.GetMP4PlayPosition() / sDuration * 100);
                     }
                     else
                     {
-                        progressCnt = (int)((float)mMp4Converter.GetFfmpegPosition() / (float)sDuration * 100) + 50;
+                        progressCnt = (int)((float)mMp4Converter.GetFfmpegPosition() / sDuration * 100) + 50;
                     }
                 }
 
@@ -231,10 +231,9 @@ namespace SeldeRio
             if (args.Length == 2)
             {
                 string fname = Path.GetFileName(args[1]);
-                int length = args[1].Length;
                 // The directory part is kept with its trailing separator, so it can be joined
                 // straight to the new name.
-                string folderName = args[1].Substring(0, length - fname.Length);
+                string folderName = args[1].Substring(0, args[1].Length - fname.Length);
 
                 //ファイル名作成
                 string outName = Path.ChangeExtension(fname, "mov");
@@ -294,7 +293,7 @@ namespace SeldeRio
         {
             // Both levels are created under the roaming AppData folder; CreateDirectory would also
             // create the parent on its own.
-            string pname = Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + @"\" + RALVIRIX_FOLDER_NAME;
+            string pname = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\" + RALVIRIX_FOLDER_NAME;
 
             //ファイルチェック
             if (Directory.Exists(pname) == false)
@@ -330,8 +329,7 @@ namespace SeldeRio
             DriveInfo drive = rootPath.StartsWith(@"\\") ? null : new DriveInfo(rootPath);
             DriveInfo wavDrive = rootWavPath.StartsWith(@"\\") ? null : new DriveInfo(rootWavPath);
 
-            FileInfo file = new FileInfo(mp4FileName);
-            long size = file.Length;
+            long size = new FileInfo(mp4FileName).Length;
 
             if (drive != null && drive.IsReady == true)
             {
