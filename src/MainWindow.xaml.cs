@@ -16,8 +16,8 @@ namespace SeldeRio
     public partial class MainWindow : Window
     {
         /// <summary>
-        /// Deal with windowsmessages
-        /// uses it so that the disable button close
+        /// Removes the close button and hooks the window messages, so the window can't be closed
+        /// during the conversion.
         /// </summary>
         protected override void OnSourceInitialized(EventArgs e)
         {

@@ -10,7 +10,7 @@ namespace SeldeRio
     class Mp4Converter
     {
         /// <summary>
-        /// ファイル変換インスタンス
+        /// ffmpeg初期化
         /// </summary>
         [DllImport("Mp4ConverterLib.dll", CallingConvention = CallingConvention.Cdecl)]
         static extern int InitializeFfmpeg();
@@ -22,7 +22,7 @@ namespace SeldeRio
         static extern int Convert(String mp4Name, String wavName, string movName);
 
         /// <summary>
-        /// muxerファイアル
+        /// muxerファイル
         /// </summary>
         [DllImport("Mp4ConverterLib.dll", CallingConvention = CallingConvention.Cdecl)]
         static extern int ffmpegMuxer(String mp4Name, String wavName, string movName);
@@ -40,13 +40,13 @@ namespace SeldeRio
         static extern int getMP4PlayPosition();
 
         /// <summary>
-        /// ffmpex再生位置を取得
+        /// ffmpeg再生位置を取得
         /// </summary>
         [DllImport("Mp4ConverterLib.dll", CallingConvention = CallingConvention.Cdecl)]
         static extern int getFfmpegPosition();
 
         /// <summary>
-        /// コントラクタ
+        /// コンストラクタ
         /// </summary>
         public Mp4Converter()
         {
